@@ -113,7 +113,7 @@ namespace Tests
 		{
 			SqlHelper sql = new SqlHelper();
 			sql.GetQueryResults("CREATE PROCEDURE test_CountByStatus @Status INT, @Total INT OUTPUT AS SET @Total = (SELECT COUNT(*) FROM EventTransaction WHERE Status = @Status)");
-			Dictionary<string, object> parameters = new Dictionary<string, object> { { "@Status", 1 }, { "@Total", 0 } };
+			Dictionary<string, object> parameters = new Dictionary<string, object> { { "@Status", 1 }, { "@Total", -1 } };
 			sql.ExecuteStoredProcedure("test_CountByStatus", ref parameters, new List<string> { "@Total" });
 			Assert.Equal(sql.GetQueryResults("SELECT Status FROM EventTransaction").Select("Status = 1").Length, parameters["@Total"]);
 			Assert.Throws<IndexOutOfRangeException>(() => sql.ExecuteStoredProcedure("test_CountByStatus", ref parameters, new List<string> { "@Missing" }));
