@@ -16,14 +16,12 @@ public class EventTransactionBL
 		
 		public DataSet GetPendingEmails()
 		{
-			DataSet detail = new DataSet();
 			return _etdl.GetPendingEmails();
 			
 		}
 		
 		public DataSet GetPendingSMS()
 		{
-			DataSet detail = new DataSet();
 			return _etdl.GetPendingSMS();
 			
 		}

@@ -13,18 +13,14 @@ namespace DataAccessLayer
         {
             SqlHelper objSql = new SqlHelper();
             string spName = "sp_web_GetPendingEmails";
-            Dictionary<string, object> paramList = new Dictionary<string, object>();
-            DataSet ds = objSql.GetMultipleResultSets(spName, null);
-            return ds;
+            return objSql.GetMultipleResultSets(spName, null);
         }
 
         public DataSet GetPendingSMS()
         {
             SqlHelper objSql = new SqlHelper();
             string spName = "sp_web_GetPendingSMS";
-            Dictionary<string, object> paramList = new Dictionary<string, object>();
-            DataSet ds = objSql.GetMultipleResultSets(spName, null);
-            return ds;
+            return objSql.GetMultipleResultSets(spName, null);
         }
 
         /// <summary>
@@ -38,7 +34,7 @@ namespace DataAccessLayer
             paramList.Add("@Transaction_Id", transID);
             paramList.Add("@Status", status);
             paramList.Add("@Remark", remark);
-            var result = objSql.GetMultipleResultSets(spName, paramList);
+            objSql.GetMultipleResultSets(spName, paramList);
         }
         /// <summary>
         /// Returns the affected-row count from ExecuteNonQuery. No output parameters are requested,
@@ -49,7 +45,6 @@ namespace DataAccessLayer
             SqlHelper objSql = new SqlHelper();
             string spName = "SP_web_UpdateAlertTray";
             Dictionary<string, object> paramList = new Dictionary<string, object>();
-            Dictionary<string, object> outputParam = new Dictionary<string, object>();
             paramList.Add("@TrayId", TrayId);
             paramList.Add("@TrayStatus", TrayStatus);
             paramList.Add("@Mode", Mode);
